@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace MovieDatabase
+{
+    public partial class App : Application
+    {
+    }
+
+}
