@@ -233,7 +233,7 @@ namespace MovieDatabase
                         {
                             bool shouldInsertCollectionItem = true;
 
-                            if (collectionContainsResult.Contains)
+                            if (collectionContainsResult.Exists)
                             {
                                 SetStatus("Status: Duplicate found.");
                                 shouldInsertCollectionItem = await PromptForDuplicateAsync();

@@ -115,9 +115,9 @@ namespace MovieDatabase
 
                 var databaseCheck = await _searchRepository.EnsureDatabaseAndTableAsync(settings.SqlConnectionString);
                 // A failed check that has no message adds no warning.
-                if (!databaseCheck.Success && !string.IsNullOrWhiteSpace(databaseCheck.Message))
+                if (!databaseCheck.Success && !string.IsNullOrWhiteSpace(databaseCheck.WarningMessage))
                 {
-                    warnings.Add(databaseCheck.Message);
+                    warnings.Add(databaseCheck.WarningMessage);
                 }
 
                 if (warnings.Count > 0)
