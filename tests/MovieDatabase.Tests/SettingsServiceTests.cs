@@ -20,6 +20,7 @@ public static class TestSettingsFolder
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path);
         Environment.SetEnvironmentVariable("HOME", Path);
         Directory.CreateDirectory(Path);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Path, recursive: true);
     }
 }
 
