@@ -175,14 +175,7 @@ public sealed class Store
                 case "CREATE":
                     Expect("TABLE");
                     string tableName = Name();
-                    Expect("(");
-                    var columns = new List<Column>();
-                    do
-                    {
-                        columns.Add(ColumnDefinition());
-                    }
-                    while (Accept(","));
-                    Expect(")");
+                    List<Column> columns = Parenthesized(ColumnDefinition);
                     if (execute)
                     {
                         if (!Tables.TryAdd(tableName, new Table { Columns = columns }))
@@ -224,23 +217,9 @@ public sealed class Store
         {
             Expect("INTO");
             string tableName = Name();
-            var names = new List<string>();
-            Expect("(");
-            do
-            {
-                names.Add(Next().Text);
-            }
-            while (Accept(","));
-            Expect(")");
+            List<string> names = Parenthesized(() => Next().Text);
             Expect("VALUES");
-            var values = new List<Func<Table, Dictionary<string, object?>, object?>>();
-            Expect("(");
-            do
-            {
-                values.Add(Operand());
-            }
-            while (Accept(","));
-            Expect(")");
+            var values = Parenthesized(Operand);
 
             if (!execute)
             {
@@ -320,15 +299,11 @@ public sealed class Store
         private bool Condition()
         {
             string function = Word();
-            var arguments = new List<string>();
-            Expect("(");
-            do
+            List<string> arguments = Parenthesized(() =>
             {
                 Token argument = Next();
-                arguments.Add(argument.Kind == "string" ? argument.Text : throw Syntax(argument));
-            }
-            while (Accept(","));
-            Expect(")");
+                return argument.Kind == "string" ? argument.Text : throw Syntax(argument);
+            });
             Expect("IS");
             Expect("NULL");
 
@@ -413,6 +388,20 @@ public sealed class Store
         {
             return table.Columns.FirstOrDefault(column => column.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                 ?? throw new SqlError(207, $"Invalid column name '{name}'.");
+        }
+
+        /// <summary>A comma-separated list in parentheses.</summary>
+        private List<T> Parenthesized<T>(Func<T> item)
+        {
+            Expect("(");
+            var items = new List<T>();
+            do
+            {
+                items.Add(item());
+            }
+            while (Accept(","));
+            Expect(")");
+            return items;
         }
 
         /// <summary>A table or database name, with or without brackets and the dbo. prefix.</summary>
