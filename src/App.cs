@@ -1,9 +1,0 @@
-using System.Windows;
-
-namespace MovieDatabase
-{
-    public partial class App : Application
-    {
-    }
-
-}
