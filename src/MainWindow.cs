@@ -360,7 +360,7 @@ namespace MovieDatabase
             // the window so that F10 and F11 still reach MainWindow_PreviewKeyDown.
             Activate();
             Focus();
-            System.Windows.Input.Keyboard.Focus(this);
+            Keyboard.Focus(this);
             return _duplicateDecisionSource.Task;
         }
 

@@ -105,7 +105,7 @@ namespace MovieDatabase
                 // have already been written and SavedSettings already holds them.
                 SavedSettings = settings.Clone();
 
-                var warnings = new System.Collections.Generic.List<string>();
+                var warnings = new List<string>();
 
                 string? apiWarning = await _movieApiClient.ValidateEndpointAsync(settings.ApiEndpoint);
                 if (!string.IsNullOrWhiteSpace(apiWarning))
