@@ -189,7 +189,6 @@ namespace MovieDatabase.Services
             // returned as is.
             return statusCode == HttpStatusCode.Moved ||
                 statusCode == HttpStatusCode.Redirect ||
-                statusCode == HttpStatusCode.Found ||
                 statusCode == HttpStatusCode.TemporaryRedirect ||
                 statusCode == HttpStatusCode.PermanentRedirect;
         }
